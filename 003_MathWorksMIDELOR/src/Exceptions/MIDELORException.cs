@@ -177,15 +177,15 @@ namespace MathWorks.MIDELOR.Exceptions
         /// Larger tuples report only the element count against the output count, for example "3
         /// element tuple from 2 MIDELOR outputs".
         /// </summary>
-        internal static InvalidCastException FromInvalidTupleCast(Type targetType, int midelorOutputCount, int tupleElementCount)
+        internal static InvalidCastException FromInvalidTupleCast(Type targetType, int expectedN, int tupleElementCount)
         {
             if (tupleElementCount == 1)
             {
-                return new InvalidCastException(String.Format(InvalidCast_ExpectedTuple, targetType, midelorOutputCount));
+                return new InvalidCastException(String.Format(InvalidCast_ExpectedTuple, targetType, expectedN));
             }
             else
             {
-                return new InvalidCastException(String.Format(InvalidCast_WrongTupleCount, tupleElementCount, midelorOutputCount));
+                return new InvalidCastException(String.Format(InvalidCast_WrongTupleCount, tupleElementCount, expectedN));
             }
         }
 

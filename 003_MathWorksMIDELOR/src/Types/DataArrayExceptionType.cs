@@ -1,12 +1,12 @@
 namespace MathWorks.MIDELOR.Types
 {
     /// <summary>
-    /// Members are numbered implicitly from NoException = 0, so their order defines each code's
+    /// Members are numbered implicitly from NO_EXCEPTION = 0, so their order defines each code's
     /// value.
     /// </summary>
     internal enum DataArrayExceptionType
     {
-        NoException = 0,
+        NO_EXCEPTION = 0,
         InvalidArrayIndex,
         StringIndexMustBeLast,
         StringIndexNotValid,

@@ -41,6 +41,40 @@ namespace MathWorks.MIDELOR.Types
         }
 
         /// <summary>
+        /// Builds the 1x1 engine struct for the public constructor. The names are checked by
+        /// ConvertParms first, so a bad or repeated name throws before anything is allocated.
+        /// </summary>
+        private static unsafe ArrayImplHandle ConvertParmsToMIDELORArray((string, object)[] args)
+        {
+            var fields = ConvertParms(args);
+            var factory = ArrayFactoryHandle.Shared;
+            ArrayImplHandle structArray;
+            using (var fieldNames = factory.CreateFieldNames(fields.Keys.ToArray()))
+            {
+                structArray = factory.CreateStructArray(SafeDataArrayHandle.ScalarDims1x1, 2, fieldNames);
+            }
+
+            using (var element = structArray.CreateReference(0))
+            {
+                foreach (var field in fields)
+                {
+                    using (var fieldRef = element.StructReferenceGetRef(field.Key, false))
+                    {
+                        var value = MIDELORArrayFactory.Default.ManagedToMIDELOR(field.Value);
+                        fieldRef.SetArrayValue(value);
+                        // MIDELORArray keeps its own handle, so only a converted copy is disposed.
+                        if (!(field.Value is MIDELORArray))
+                        {
+                            value.Dispose();
+                        }
+                    }
+                }
+            }
+
+            return structArray;
+        }
+
+        /// <summary>
         /// All four tests must pass. The compiler-generated attribute alone would also match other
         /// generated classes, such as closure classes.
         /// </summary>
@@ -85,8 +119,8 @@ namespace MathWorks.MIDELOR.Types
         /// <param name="args">The name-value pair arguments: first element the field name, second the field value.</param>
         public MIDELORStruct(params (string, object)[] args) : base(MIDELORArrayFactory.Default, ConvertParmsToMIDELORArray(args))
         {
-            // The base initializer runs first. So the MIDELOR array is built from args before
-            // ConvertParms checks the names here.
+            // The base initializer runs first and has already checked the names, so this
+            // ConvertParms call repeats that check on valid names only.
             structRep = ConvertParms(args);
         }
 

@@ -815,11 +815,24 @@ namespace MathWorks.MIDELOR.Types.Impl
             }
 
             /// <summary>
+            /// A single anonymous object is converted as a one-element array, which gives a 1x1
+            /// struct with the same fields.
+            /// </summary>
+            public static MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle AnonymousType_to_MidelorStruct(
+                MathWorks.MIDELOR.Types.SafeHandles.ArrayFactoryHandle factory,
+                object anonymousType)
+            {
+                var array = Array.CreateInstance(anonymousType.GetType(), 1);
+                array.SetValue(anonymousType, 0);
+                return AnonymousTypeArray_to_MidelorStructArray(factory, array);
+            }
+
+            /// <summary>
             /// The field names are read once from the array-level iterator and reused for every
             /// element. This relies on every element of an engine struct array sharing one field
             /// list.
             /// </summary>
-            private static object MidelorStructArray_to_NetStructArray(
+            private static unsafe object MidelorStructArray_to_NetStructArray(
                 MIDELORProvider midelor, MathWorks.MIDELOR.Types.SafeHandles.ArrayFactoryHandle factory, 
                 MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle arrayHandle, ArrayType midelorType, 
                 Type targetType, Type targetElementType)
@@ -2002,6 +2015,49 @@ namespace MathWorks.MIDELOR.Types.Impl
                 return MidelorDict;
             }
 
+            private static MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle CreateUnconfiguredStruct(MathWorks.MIDELOR.Types.SafeHandles.ArrayFactoryHandle factory)
+            {
+                MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle dictStruct;
+                using (var fieldNames = factory.CreateFieldNames(DictDataFieldNamesUnconfigured))
+                {
+                    dictStruct = factory.CreateStructArray(stackalloc ulong[] { 1, 1 }, fieldNames);
+                }
+
+                using (var structArrayRef = dictStruct.CreateReference(0))
+                {
+                    SetStructUnconfigured(factory, structArrayRef);
+                    SetStructVersion(factory, structArrayRef);
+                }
+
+                return dictStruct;
+            }
+
+            /// <summary>
+            /// Keys and values are written combined into one typed array when their type allows it,
+            /// and as a cell array otherwise.
+            /// </summary>
+            private static MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle CreateConfiguredStruct<TKey, TValue>(MathWorks.MIDELOR.Types.SafeHandles.ArrayFactoryHandle factory, IDictionary<TKey, TValue> dictionary)
+            {
+                bool keysCombined = CanBeCombined(typeof(TKey));
+                bool valuesCombined = CanBeCombined(typeof(TValue));
+                var (keys, values) = GetKeysAndValues(dictionary, keysCombined, valuesCombined);
+
+                MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle dictStruct;
+                using (var fieldNames = factory.CreateFieldNames(DictDataFieldNames))
+                {
+                    dictStruct = factory.CreateStructArray(stackalloc ulong[] { 1, 1 }, fieldNames);
+                }
+
+                using (var structArrayRef = dictStruct.CreateReference(0))
+                {
+                    SetStructEntry(factory, structArrayRef, keys, keysCombined, "Key", "IsKeyCombined");
+                    SetStructEntry(factory, structArrayRef, values, valuesCombined, "Value", "IsValueCombined");
+                    SetStructVersion(factory, structArrayRef);
+                }
+
+                return dictStruct;
+            }
+
             /// <summary>
             /// Converts a .NET true to a logical scalar, which is the value the unconfigured check
             /// reads.
@@ -2195,6 +2251,22 @@ namespace MathWorks.MIDELOR.Types.Impl
                 }
 
                 return factory.CreateEnumArrayWithEnums(midelorArrayDims, elementType.FullName, fieldNames);
+            }
+
+            /// <summary>
+            /// A scalar enum becomes a 1x1 enum array of the given class holding the value's member
+            /// name.
+            /// </summary>
+            internal static ArrayImplHandle NetEnum_to_MidelorEnum(
+                MathWorks.MIDELOR.Types.SafeHandles.ArrayFactoryHandle factory,
+                object managedObject,
+                Type managedType,
+                string className)
+            {
+                using (var memberNames = factory.CreateFieldNames(new[] { managedObject.ToString() }))
+                {
+                    return factory.CreateEnumArrayWithEnums(stackalloc ulong[] { 1, 1 }, className, memberNames);
+                }
             }
 
             /// <summary>
@@ -2868,6 +2940,34 @@ namespace MathWorks.MIDELOR.Types.Impl
                 }
             }
 
+            /// <summary>
+            /// Recursive column-major to row-major copy: each level walks one engine dimension,
+            /// whose column-major stride is the product of the extents before it, and the last
+            /// dimension writes its elements to dst in order, moving dst on.
+            /// </summary>
+            private static unsafe void SetNumericData_4DOrGreater<T>(
+                T* src,
+                ref T* dst,
+                ReadOnlySpan<ulong> midelorArrayDims,
+                int dim,
+                int offset,
+                int stride) where T : unmanaged
+            {
+                int extent = (int)midelorArrayDims[dim];
+                for (int i = 0; i < extent; ++i)
+                {
+                    if (dim == midelorArrayDims.Length - 1)
+                    {
+                        *dst = src[offset + i * stride];
+                        ++dst;
+                    }
+                    else
+                    {
+                        SetNumericData_4DOrGreater(src, ref dst, midelorArrayDims, dim + 1, offset + i * stride, stride * extent);
+                    }
+                }
+            }
+
             [DllImport("msvcrt", EntryPoint = "memcpy")]
             static extern IntPtr MemcpyWindows(IntPtr dest, IntPtr src, int count);
             [DllImport("libc", EntryPoint = "memcpy")]
@@ -2974,6 +3074,67 @@ namespace MathWorks.MIDELOR.Types.Impl
 
                 return array.Slice(leadingOnesCount);
             }
+            /// <summary>
+            /// Fits engine subscripts to an index of the .NET array made by CreateNetArrayWithDims
+            /// or read by GetMidelorArrayDimsFromNetArray. A 1-D .NET array takes the linear index;
+            /// otherwise the leading engine dimensions it drops and the trailing ones it adds are 1,
+            /// so their subscripts are 0.
+            /// </summary>
+            private static void FitToNetIndex(ReadOnlySpan<int> midelorIndex, int linearIndex, Span<int> netIndex)
+            {
+                if (netIndex.Length == 1)
+                {
+                    netIndex[0] = linearIndex;
+                    return;
+                }
+
+                int dropped = Math.Max(midelorIndex.Length - netIndex.Length, 0);
+                for (int d = 0; d < netIndex.Length; ++d)
+                {
+                    netIndex[d] = d + dropped < midelorIndex.Length ? midelorIndex[d + dropped] : 0;
+                }
+            }
+
+            /// <summary>
+            /// Visits the engine elements once each in column-major order and hands the callback
+            /// the engine subscripts.
+            /// </summary>
+            private static void CopyElementsToNetArray(
+                GetElementFromMidelorArrayIndex getValueFunc,
+                MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle midelorArray,
+                ReadOnlySpan<ulong> midelorArrayDims,
+                Array netArray,
+                int length)
+            {
+                Span<int> index = stackalloc int[midelorArrayDims.Length];
+                Span<int> netIndex = stackalloc int[netArray.Rank];
+                for (int linearIndex = 0; linearIndex < length; ++linearIndex)
+                {
+                    FitToNetIndex(index, linearIndex, netIndex);
+                    SetArrayValueOptimized(netArray, netIndex, getValueFunc(midelorArray, index));
+                    IncrementIndex(index, midelorArrayDims);
+                }
+            }
+
+            /// <summary>
+            /// The same walk as CopyElementsToNetArray, in the other direction.
+            /// </summary>
+            private static void CopyElementsToMidelorArray(
+                MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle midelorArray,
+                Array netArray,
+                ReadOnlySpan<ulong> midelorArrayDims,
+                SetIndexFromNetArrayElement setValueFunc)
+            {
+                Span<int> index = stackalloc int[midelorArrayDims.Length];
+                Span<int> netIndex = stackalloc int[netArray.Rank];
+                for (int linearIndex = 0; linearIndex < netArray.Length; ++linearIndex)
+                {
+                    FitToNetIndex(index, linearIndex, netIndex);
+                    setValueFunc(midelorArray, GetArrayValueOptimized(netArray, netIndex), index);
+                    IncrementIndex(index, midelorArrayDims);
+                }
+            }
+
             public delegate object GetElementFromMidelorArrayIndex(MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle arrayHandle, ReadOnlySpan<int> index);
 
             /// <summary>

@@ -176,6 +176,21 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
             return value;
         }
 
+        /// <summary>
+        /// Returns a shared copy of the referenced object, so a handle object stays the same
+        /// object while the returned handle owns its own native lifetime.
+        /// </summary>
+        public unsafe ObjectImplHandle GetObjectValue()
+        {
+            ThrowOnException(object_shared_copy(this, out ObjectImplHandle retVal, null));
+            return retVal;
+        }
+
+        public unsafe void SetObjectValue(ObjectImplHandle value)
+        {
+            ThrowOnException(reference_set_reference_object(this, value, null));
+        }
+
         [DllImport(LibMidelorDataArray)]
         private static extern DataArrayExceptionType struct_get_field_copy(ReferenceImplHandle reference, [MarshalAs(UnmanagedType.LPStr)] string stringIndex, ulong stringIndexLen, out ArrayImplHandle retval);
 
@@ -242,7 +257,7 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
             return refrence;
         }
 
-        public IteratorImplHandle ArrayBegin(bool unshare)
+        public IteratorImplHandle ArrayBegin(bool unshare = false)
         {
             return array_reference_begin_v2(this, unshare);
         }

@@ -133,6 +133,11 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
             return arrayImplHandle;
         }
 
+        /// <summary>
+        /// An empty 0x0 array of the given type.
+        /// </summary>
+        public ArrayImplHandle CreateEmptyArray(ArrayType arrayType) => CreateArrayWithDims(stackalloc ulong[2], arrayType);
+
         public ArrayImplHandle CreateScalarArray(ArrayType arrayType, IntPtr data)
         {
             ThrowOnException(create_scalar_array(this, arrayType, data, out ArrayImplHandle arrayImplHandle));
@@ -532,7 +537,7 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
         {
             // Initialize the ReferenceImplPtr, setting the initial index
             var exceptionType = UnsafeCreateReference((ulong)indices[0], out reference);
-            if (exceptionType != DataArrayExceptionType.NoException)
+            if (exceptionType != DataArrayExceptionType.NO_EXCEPTION)
             {
                 return exceptionType;
             }
@@ -566,7 +571,7 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
 
         public IteratorImplHandle StructArrayEndId() => struct_array_end_id(this);
 
-        public IteratorImplHandle ArrayBegin(bool unshare) => typed_array_begin_v2(this, unshare);
+        public IteratorImplHandle ArrayBegin(bool unshare = false) => typed_array_begin_v2(this, unshare);
 
         public IteratorImplHandle ArrayEnd(bool unshare) => typed_array_end_v2(this, unshare);
 
