@@ -33,8 +33,12 @@ namespace MathWorks.MIDELOR.Types
                                                            && regexAlphaNumeric.IsMatch(id)
                                                            && !regexNumericOnly.IsMatch(id);
 
+        /// <summary>
+        /// Arrays with no provider, such as the fields of a struct built by its public
+        /// constructor, convert through the default factory.
+        /// </summary>
         internal MIDELORArray(MIDELORProvider midelor, ArrayImplHandle arrayHandle)
-                : this(midelor, midelor?.ArrayFactory, arrayHandle) { }
+                : this(midelor, midelor?.ArrayFactory ?? MIDELORArrayFactory.Default, arrayHandle) { }
 
         internal MIDELORArray(MIDELORArrayFactory arrayFactory, ArrayImplHandle arrayHandle)
                 : this(null, arrayFactory, arrayHandle) { }
