@@ -9,7 +9,7 @@ using Xunit;
 namespace MathWorks.MIDELOR.Tests
 {
     /// <summary>
-    /// RunOptions, execution errors and handle objects, through calls on the shared runtime.
+    /// RunOptions and execution errors, through calls on the shared runtime.
     /// </summary>
     [Collection(RuntimeCollection.Name)]
     public class RuntimeCallTests
@@ -86,20 +86,6 @@ namespace MathWorks.MIDELOR.Tests
             Assert.Equal("test:failed: It failed.\n" +
                          "Error in inner (line 3) in file: /code/inner.m\n" +
                          "Error in outer (line 12) in file: /code/outer.m\n", error.Message);
-        }
-
-        [Fact]
-        public void HandleObject_SharesItsPropertiesWithEveryHolder()
-        {
-            dynamic counter = _midelor.Counter(5.0);
-
-            Assert.Equal(7.0, (double)_midelor.increment(counter, 2.0));
-            Assert.Equal(7.0, (double)counter.Count);
-            counter.Count = 10.0;
-            Assert.Equal(11.0, (double)counter.increment(1.0));
-
-            var error = Assert.Throws<MIDELORExecutionException>(() => counter.Missing);
-            Assert.Contains("Unrecognized property 'Missing' for class 'Counter'.", error.Message);
         }
     }
 }

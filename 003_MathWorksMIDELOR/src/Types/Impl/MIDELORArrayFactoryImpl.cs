@@ -2233,12 +2233,15 @@ namespace MathWorks.MIDELOR.Types.Impl
                     {
                         Span<int> index = stackalloc int[array.Rank];
                         index.Clear();
+                        // The index walks the .NET dimensions, which a 1-D array has one of
+                        // where the engine has two.
+                        var netArrayDims = GetNetArrayDimensionsOptimized(array, stackalloc int[array.Rank]);
                         // The names are added in column-major order (first index fastest), the
                         // order the engine fills elements.
                         do
                         {
                             fieldNames.AddName(GetArrayValueOptimized(array, index).ToString());
-                        } while (IncrementIndex(index, midelorArrayDims));
+                        } while (IncrementIndex(index, netArrayDims));
                     }
                     else
                     {
