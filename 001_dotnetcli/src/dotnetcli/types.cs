@@ -159,11 +159,10 @@ namespace dotnetcli
             }
 
             /// <summary>
-            /// On Windows the backslash is doubled twice: once for the regex and once more because
-            /// the verbatim string holds four backslashes, giving a regex that matches one literal
-            /// backslash.
+            /// On Windows the backslash is escaped once for the regex, giving a regex that matches
+            /// one literal backslash.
             /// </summary>
-            static readonly string sepRegex = Path.DirectorySeparatorChar == '\\' ? @"\\\\" : new string(Path.DirectorySeparatorChar, 1);
+            static readonly string sepRegex = Path.DirectorySeparatorChar == '\\' ? @"\\" : new string(Path.DirectorySeparatorChar, 1);
             static readonly string notsepRegex = "[^" + sepRegex + "]";
             /// <summary>
             /// Matches one path segment ending in ".App" with no separator inside it.
@@ -277,9 +276,11 @@ namespace dotnetcli
                 // else.
                 MightBeUserAccessingGAC = (exception.Data.Count == 1) && exception.Data.Contains("MightBeUserAccessingGAC");
                 MightBeUserCallingRemovedAPI = exception is PlatformNotSupportedException;
-                // An ANSI copy of the message for native code; no Free method is shown for this
+                // A UTF-8 copy of the message for native code; no Free method is shown for this
                 // record, so this buffer and the handle are released elsewhere, if at all.
-                MessageUtf8 = (byte*)Marshal.StringToHGlobalAnsi(exception.Message);
+                var messageUtf8 = System.Text.Encoding.UTF8.GetBytes(exception.Message + "\0");
+                MessageUtf8 = (byte*)Marshal.AllocHGlobal(messageUtf8.Length);
+                messageUtf8.CopyTo(new Span<byte>(MessageUtf8, messageUtf8.Length));
                 ExceptionPtrPtrIfUnmanaged = IntPtr.Zero;
                 // Same rule as above: Data must contain exactly this one key.
                 IsFromDuplicateAssembly = (exception.Data.Count == 1) && exception.Data.Contains("IsFromDuplicateAssembly");
