@@ -22,6 +22,16 @@ namespace MathWorks.MIDELOR.Tests
         }
 
         [Fact]
+        public void Equality_ComparesFieldNamesAndValues()
+        {
+            var s = new MIDELORStruct(("a", 1.0), ("b", "text"));
+
+            Assert.Equal(new MIDELORStruct(("b", "text"), ("a", 1.0)), s);
+            Assert.Equal(new MIDELORStruct(("b", "text"), ("a", 1.0)).GetHashCode(), s.GetHashCode());
+            Assert.NotEqual(new MIDELORStruct(("a", 2.0), ("b", "text")), s);
+        }
+
+        [Fact]
         public void Constructor_RefusesBadOrRepeatedNames()
         {
             var invalid = Assert.Throws<ArgumentException>(() => new MIDELORStruct(("a-b", 1.0)));

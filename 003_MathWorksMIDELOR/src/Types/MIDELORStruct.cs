@@ -174,9 +174,9 @@ namespace MathWorks.MIDELOR.Types
         /// <returns>The hash code.</returns>
         public override int GetHashCode()
         {
-            // Hashing and equality both delegate to the field dictionary, which keeps the two
-            // consistent with each other.
-            return structRep.GetHashCode();
+            // Hashing and equality both read the field names and values, which keeps the two
+            // consistent with each other whatever the order of the fields.
+            return structRep.Aggregate(0, (hash, field) => hash ^ HashCode.Combine(field.Key, field.Value));
         }
 
         /// <summary>
@@ -191,7 +191,8 @@ namespace MathWorks.MIDELOR.Types
                 return false;
             }
 
-            return structRep.Equals(ms.structRep);
+            return structRep.Count == ms.structRep.Count &&
+                   structRep.All(field => ms.structRep.TryGetValue(field.Key, out var value) && Equals(field.Value, value));
         }
 
         /// <summary>

@@ -253,7 +253,10 @@ namespace MathWorks.MIDELOR.Types.Impl
                 }
                 else if (DictionaryConverters.CanConvertFromMidelorDict(arrayHandle, targetType, out var dictionaryDataRef))
                 {
-                    return DictionaryConverters.MidelorDict_to_NetDict(midelor, factory, arrayHandle, targetType, dictionaryDataRef);
+                    using (dictionaryDataRef)
+                    {
+                        return DictionaryConverters.MidelorDict_to_NetDict(midelor, factory, arrayHandle, targetType, dictionaryDataRef);
+                    }
                 }
             }
 
@@ -1628,8 +1631,11 @@ namespace MathWorks.MIDELOR.Types.Impl
                                     type == ArrayType.LOGICAL)
                                 {
                                     IntPtr unconfiguredValue = refUnconfigured.GetFirstElementPodValue(false);
-                                    return unconfiguredValue != IntPtr.Zero &&
+                                    bool isUnconfigured = unconfiguredValue != IntPtr.Zero &&
                                            Marshal.ReadByte(unconfiguredValue) != 0;
+                                    refUnconfigured.Destroy();
+                                    refData.Destroy();
+                                    return isUnconfigured;
                                 }
                             }
 
@@ -1671,6 +1677,9 @@ namespace MathWorks.MIDELOR.Types.Impl
                                 // Check if Value is present
                                 if (dataRef.UnsafeStructReferenceGetRef("Value", false, out refValue) == DataArrayExceptionType.NO_EXCEPTION)
                                 {
+                                    refValue.Destroy();
+                                    refKey.Destroy();
+                                    refData.Destroy();
                                     return true;
                                 }
 
@@ -2224,7 +2233,7 @@ namespace MathWorks.MIDELOR.Types.Impl
             {
                 var midelorArrayDims = GetMidelorArrayDimsFromNetArray(array, stackalloc ulong[Math.Max(array.Rank, 2)]);
                 int numberOfElements = array.Length;
-                var fieldNames = factory.CreateFieldNames((ulong)numberOfElements);
+                using var fieldNames = factory.CreateFieldNames((ulong)numberOfElements);
                 // An empty array skips the walk and produces an empty enum array with the same
                 // dimensions.
                 if (numberOfElements != 0)

@@ -796,11 +796,12 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
         }
 
         /// <summary>
-        /// The result is the native distance from lhs to rhs, returned as an unsigned count.
+        /// The result is the native distance from rhs to lhs, so "end - begin" counts the elements
+        /// between them.
         /// </summary>
         public static ulong operator -(IteratorImplHandle lhs, IteratorImplHandle rhs)
         {
-            return lhs.DistanceTo(rhs);
+            return rhs.DistanceTo(lhs);
         }
     }
 
