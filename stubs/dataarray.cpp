@@ -1,5 +1,5 @@
 // Stand-in for the engine's native data-array library (libMidelorDataArray): a small working
-// replacement with only the C entry points that the C# in 003_MathWorksMIDELOR reaches. Written
+// replacement with only the C entry points that the C# in MathWorks.MIDELOR reaches. Written
 // from those callers; it is not the maker's library.
 #include "dataarray.hpp"
 

@@ -1,6 +1,6 @@
 // Stand-in for the engine's native data-array library (libMidelorDataArray): the array model that
 // the library's C entry points, the runtime stand-in and the dotnet_mcos stand-in share. Written
-// from what the C# callers in 003_MathWorksMIDELOR need; it is not the maker's library.
+// from what the C# callers in MathWorks.MIDELOR need; it is not the maker's library.
 #pragma once
 
 #include <cstdint>

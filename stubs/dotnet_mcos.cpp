@@ -1,5 +1,5 @@
 // Plain stand-in for the engine's .NET bridge (dotnet_mcos): the two conversions that
-// 001_dotnetcli/src/dotnetcli/DeployedDataConversion.cs calls, between a dotnetcli.interop
+// dotnetcli/src/dotnetcli/DeployedDataConversion.cs calls, between a dotnetcli.interop
 // ManagedObjectInfo record and an array of the data-array stand-in. It is not the maker's bridge.
 #include "dataarray.hpp"
 

@@ -2,8 +2,8 @@
 // project's code run. The engine itself is not rebuilt: this library opens sessions and runtimes
 // and runs, one call at a time on a worker thread per runtime, only the functions in functions()
 // below (plus, deal, disp, warning, error, pause, Counter, increment and the property helpers that
-// MIDELORObject calls). Written from the C# callers in 002_MathWorksMIDELORRuntime and
-// 003_MathWorksMIDELOR; it is not the maker's library.
+// MIDELORObject calls). Written from the C# callers in MathWorks.MIDELOR.Runtime and
+// MathWorks.MIDELOR; it is not the maker's library.
 #include "dataarray.hpp"
 
 #include <algorithm>
