@@ -849,8 +849,7 @@ namespace MathWorks.MIDELOR.Types.Impl
                     {
                         using (var fieldId = iterator.GetFieldID())
                         {
-                            string fieldName = fieldId.GetString();
-                            fieldNames[i] = fieldName;
+                            fieldNames[i] = fieldId.GetString();
                         }
 
                         iterator.ForwardIteratorPlusPlus();
@@ -869,16 +868,16 @@ namespace MathWorks.MIDELOR.Types.Impl
                             var elements = new Dictionary<string, object>();
                             // Setup temp struct to store each MIDELOR struct elements
                             MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle structArray;
-                            using (var fieldNames2 = factory.CreateFieldNames(fieldNames))
+                            using (var elementFieldNames = factory.CreateFieldNames(fieldNames))
                             {
-                                structArray = factory.CreateStructArray(MathWorks.MIDELOR.Types.SafeHandles.SafeDataArrayHandle.ScalarDims1x1, 2 /* Number of struct entries*/, fieldNames2);
+                                structArray = factory.CreateStructArray(MathWorks.MIDELOR.Types.SafeHandles.SafeDataArrayHandle.ScalarDims1x1, 2 /* Number of dimensions*/, elementFieldNames);
                             }
                             // Extract each struct element from struct array and create MIDELORStruct
                             MathWorks.MIDELOR.Types.SafeHandles.ReferenceImplPtr refData;
                             if (midelorArray.UnsafeCreateReference(index, out refData) == DataArrayExceptionType.NO_EXCEPTION)
                             {     
-                                MathWorks.MIDELOR.Types.SafeHandles.ReferenceImplPtr structRefData2;
-                                if (structArray.UnsafeCreateReference(0 /*1x1 struct array*/, out structRefData2) == DataArrayExceptionType.NO_EXCEPTION)
+                                MathWorks.MIDELOR.Types.SafeHandles.ReferenceImplPtr elementStructRef;
+                                if (structArray.UnsafeCreateReference(0 /*1x1 struct array*/, out elementStructRef) == DataArrayExceptionType.NO_EXCEPTION)
                                 {
                                     for (int i = 0; i < numFields; ++i)
                                     {
@@ -887,7 +886,7 @@ namespace MathWorks.MIDELOR.Types.Impl
                                         // A field is recorded only when both the target slot and
                                         // the source copy succeed. A failed field is left out of
                                         // the dictionary rather than stored as null.
-                                        if (structRefData2.UnsafeStructReferenceGetRef(fieldNames[i], false, out structRefData) == DataArrayExceptionType.NO_EXCEPTION &&
+                                        if (elementStructRef.UnsafeStructReferenceGetRef(fieldNames[i], false, out structRefData) == DataArrayExceptionType.NO_EXCEPTION &&
                                             refData.StructGetFieldCopy(fieldNames[i], out structElementArray) == DataArrayExceptionType.NO_EXCEPTION)
                                         {
                                             structRefData.SetArrayValue(structElementArray);
@@ -898,7 +897,7 @@ namespace MathWorks.MIDELOR.Types.Impl
                                     }
                                 }
 
-                                structRefData2.Destroy();
+                                elementStructRef.Destroy();
                             }
 
                             refData.Destroy();
@@ -973,9 +972,9 @@ namespace MathWorks.MIDELOR.Types.Impl
                         array,
                         structArrayHandle,
                         midelorArrayDims,
-                        (arr, Struct, index) =>
+                        (arr, element, index) =>
                         {
-                            var convertedStruct = Struct as MIDELORStruct;
+                            var convertedStruct = element as MIDELORStruct;
                             // throw error if the managed struct not MIDELORStruct
                             if (convertedStruct == null)
                             {
@@ -1070,9 +1069,9 @@ namespace MathWorks.MIDELOR.Types.Impl
                             object value = null;
 
                             using (var refData = midelorArray.CreateReference(index))
-                            using (var object_ = refData.GetObjectValue())
+                            using (var objectImpl = refData.GetObjectValue())
                             {
-                                MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle scalarObj = factory.CreateScalarObject(object_);
+                                MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle scalarObj = factory.CreateScalarObject(objectImpl);
                                 value = new MIDELORObject(midelor, scalarObj);
                             }
                             return value;
@@ -1127,15 +1126,15 @@ namespace MathWorks.MIDELOR.Types.Impl
                             var midelorObj = value as MIDELORObject;
                             // Every element must have the same engine object type as the first.
                             // Mixing value and handle objects is rejected.
-                            if ((value as MIDELORObject).ArrayImplHandle.ArrayType != targetType)
+                            if (midelorObj.ArrayImplHandle.ArrayType != targetType)
                             {
                                 throw MIDELORException.FromInvalidMidelorObjectArray();
                             }
 
                             using (var refData = midelorObj.ArrayImplHandle.CreateReference(0))
-                            using (var refData2 = arrayHandle.CreateReference(index))
+                            using (var targetRef = arrayHandle.CreateReference(index))
                             {
-                                refData2.SetObjectValue(refData.GetObjectValue());
+                                targetRef.SetObjectValue(refData.GetObjectValue());
                             }
                         });
             }
@@ -1162,9 +1161,9 @@ namespace MathWorks.MIDELOR.Types.Impl
                     (arr, obj, index) =>
                             {
                                 using (var refData = (obj as MIDELORObject).ArrayImplHandle.CreateReference(0))
-                                using (var refData2 = midelorArray.CreateReference(index))
+                                using (var targetRef = midelorArray.CreateReference(index))
                                 {
-                                    refData2.SetObjectValue(refData.GetObjectValue());
+                                    targetRef.SetObjectValue(refData.GetObjectValue());
                                 }
                             });
             }
@@ -1227,9 +1226,9 @@ namespace MathWorks.MIDELOR.Types.Impl
                                 // conversion operator rather than by reading the field, so the
                                 // proxy type must define that operator.
                                 using (var refData = (Cast(currentObj, typeof(MIDELORObject)) as MIDELORObject).ArrayImplHandle.CreateReference(0))
-                                using (var refData2 = midelorArray.CreateReference(index))
+                                using (var targetRef = midelorArray.CreateReference(index))
                                 {
-                                    refData2.SetObjectValue(refData.GetObjectValue());
+                                    targetRef.SetObjectValue(refData.GetObjectValue());
                                 }
                             });
             }
@@ -1252,9 +1251,9 @@ namespace MathWorks.MIDELOR.Types.Impl
                             object value = null;
 
                             using (var refData = midelorArray.CreateReference(index))
-                            using (var object_ = refData.GetObjectValue())
+                            using (var objectImpl = refData.GetObjectValue())
                             {
-                                MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle scalarObj = factory.CreateScalarObject(object_);
+                                MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle scalarObj = factory.CreateScalarObject(objectImpl);
                                 value = Cast(new MIDELORObject(midelor, scalarObj), targetElementType);
                             }
                             return value;
@@ -1421,10 +1420,10 @@ namespace MathWorks.MIDELOR.Types.Impl
                 // A cell key array means each key was stored individually rather than as one
                 // combined typed array.
                 var (keys, keysCombined) = GetEntries(dataRef, "Key", "IsKeyCombined");
-                bool isKeyAString = keys.ArrayType == ArrayType.CELL;
+                bool areKeysCell = keys.ArrayType == ArrayType.CELL;
 
                 var (values, valuesCombined) = GetEntries(dataRef, "Value", "IsValueCombined");
-                bool isValueAString = values.ArrayType == ArrayType.CELL;
+                bool areValuesCell = values.ArrayType == ArrayType.CELL;
 
                 using (keys)
                 using (values)
@@ -1453,12 +1452,12 @@ namespace MathWorks.MIDELOR.Types.Impl
                         // Typed combined arrays already have the right element type. Cell entries,
                         // and combined string arrays, arrive as object or string and are coerced
                         // with Convert.ChangeType, which throws on values it cannot convert.
-                        if (!keysCombined || isKeyAString)
+                        if (!keysCombined || areKeysCell)
                         {
                             key = Convert.ChangeType(key, keyType);
                         }
                         var value = convertedValues.GetValue(i, 0);
-                        if (!valuesCombined || isValueAString)
+                        if (!valuesCombined || areValuesCell)
                         {
                             value = Convert.ChangeType(value, valueType);
                         }
@@ -1481,16 +1480,16 @@ namespace MathWorks.MIDELOR.Types.Impl
                 string entriesField,
                 string combinedField)
             {
-                using (var keysStructRef = dataRef.StructReferenceGetRef(entriesField, false))
-                using (var keysCombinedStructRef = dataRef.StructReferenceGetRef(combinedField, false))
+                using (var entriesRef = dataRef.StructReferenceGetRef(entriesField, false))
+                using (var combinedRef = dataRef.StructReferenceGetRef(combinedField, false))
                 {
-                    var entries = keysStructRef.GetArrayValue();
+                    var entries = entriesRef.GetArrayValue();
 
                     // Parse keysCombined and valuesCombined as a boolean variable
-                    bool isCombined = keysCombinedStructRef.ArrayType == ArrayType.LOGICAL;
+                    bool isCombined = combinedRef.ArrayType == ArrayType.LOGICAL;
                     if (isCombined)
                     {
-                        using (var isCombinedBeginIter = keysCombinedStructRef.ArrayBegin())
+                        using (var isCombinedBeginIter = combinedRef.ArrayBegin())
                         {
                             isCombined = Marshal.ReadByte(isCombinedBeginIter.GetPodValue()) != 0;
                         }
@@ -1707,11 +1706,11 @@ namespace MathWorks.MIDELOR.Types.Impl
                 try
                 {
                     string keyTypeString, valueTypeString;
-                    using (MathWorks.MIDELOR.Types.SafeHandles.ReferenceImplHandle keysStructRef = dataRef.StructReferenceGetRef("KeyType", false))
-                    using (MathWorks.MIDELOR.Types.SafeHandles.ReferenceImplHandle keysCombinedStructRef = dataRef.StructReferenceGetRef("ValueType", false))
+                    using (MathWorks.MIDELOR.Types.SafeHandles.ReferenceImplHandle keyTypeRef = dataRef.StructReferenceGetRef("KeyType", false))
+                    using (MathWorks.MIDELOR.Types.SafeHandles.ReferenceImplHandle valueTypeRef = dataRef.StructReferenceGetRef("ValueType", false))
                     {
-                        keyTypeString = keysStructRef.GetStringValue();
-                        valueTypeString = keysCombinedStructRef.GetStringValue();
+                        keyTypeString = keyTypeRef.GetStringValue();
+                        valueTypeString = valueTypeRef.GetStringValue();
                     }
 
                     keyType = GetArrayTypeFromMidelorString(keyTypeString);
@@ -1943,11 +1942,11 @@ namespace MathWorks.MIDELOR.Types.Impl
                     throw MIDELORException.FromDictionaryImplementedMultipleTimes(managedType);
                 }
 
-                var IDict = dictImplList.First();
-                var keyValuePair = IDict.GetGenericArguments();
+                var dictionaryInterface = dictImplList.First();
+                var genericArguments = dictionaryInterface.GetGenericArguments();
 
-                var keyType = keyValuePair[0];
-                var valueType = keyValuePair[1];
+                var keyType = genericArguments[0];
+                var valueType = genericArguments[1];
 
                 if (!IsSupportedKey_NetToMidelor(keyType))
                 {
@@ -1997,7 +1996,7 @@ namespace MathWorks.MIDELOR.Types.Impl
                                                                                                                                      IDictionary<TKey, TValue> managedObject)
             {
                 // Create 1x1 MIDELOR object array with class name dictionary
-                MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle MidelorDict = factory.CreateObjectArrayWithClassName(new ulong[] { 1, 1 }, "dictionary");
+                MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle midelorDict = factory.CreateObjectArrayWithClassName(new ulong[] { 1, 1 }, "dictionary");
 
                 // An empty C# dictionary becomes an unconfigured dictionary.
                 // In Midelor, this conversion corresponds to : 
@@ -2012,16 +2011,16 @@ namespace MathWorks.MIDELOR.Types.Impl
                 //                "Version", uint64(1)};
                 // end
                 using (MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle dictStruct = managedObject.Count == 0 ? CreateUnconfiguredStruct(factory) : CreateConfiguredStruct(factory, managedObject))
-                using (var refData = MidelorDict.CreateReference(0))
-                using (var object_ = refData.GetObjectValue())
-                using (var data = object_.GetPropertyReference("data", true))
+                using (var refData = midelorDict.CreateReference(0))
+                using (var objectImpl = refData.GetObjectValue())
+                using (var data = objectImpl.GetPropertyReference("data", true))
                 {
                     // The "data" property is fetched with creation enabled, since a newly created
                     // object does not hold that value yet.
                     data.SetArrayValue(dictStruct);
                 }
 
-                return MidelorDict;
+                return midelorDict;
             }
 
             private static MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle CreateUnconfiguredStruct(MathWorks.MIDELOR.Types.SafeHandles.ArrayFactoryHandle factory)
@@ -2474,11 +2473,11 @@ namespace MathWorks.MIDELOR.Types.Impl
                 Type elementType)
             {
                 int numberOfElements = array.Length;
-                ArrayType arrayType2 = _numericScalarTypeMapping[elementType];
+                ArrayType midelorType = _numericScalarTypeMapping[elementType];
 
                 // Allocate output buffer
                 int elementSizeInBytes = GetElementSizeInBytes(elementType);
-                (var buffer, var data) = factory.CreateBuffer(arrayType2, (ulong)numberOfElements);
+                (var buffer, var data) = factory.CreateBuffer(midelorType, (ulong)numberOfElements);
 
                 // Copy over the data
                 unsafe
@@ -2508,8 +2507,7 @@ namespace MathWorks.MIDELOR.Types.Impl
                 if (!IsWindows)
                 {
                     var arrayDims = GetMidelorArrayDimsFromNetArray(array, stackalloc ulong[Math.Max(array.Rank, 2)]);
-                    var returnArray = factory.CreateArrayFromBuffer((buffer, data), arrayDims, arrayType2, MemoryLayout.RowMajor);
-                    return returnArray;
+                    return factory.CreateArrayFromBuffer((buffer, data), arrayDims, midelorType, MemoryLayout.RowMajor);
                 }
 
                 // Windows: Avoid stackalloc, the dimensions are stored in a rented buffer
@@ -2519,8 +2517,7 @@ namespace MathWorks.MIDELOR.Types.Impl
                 try
                 {
                     GetMidelorArrayDimsFromNetArray(array, new Span<ulong>(rentedArray, 0, arrayRank));
-                    var returnArray = factory.CreateArrayFromBuffer((buffer, data), rentedArray, (ulong)arrayRank, arrayType2, MemoryLayout.RowMajor);
-                    return returnArray;
+                    return factory.CreateArrayFromBuffer((buffer, data), rentedArray, (ulong)arrayRank, midelorType, MemoryLayout.RowMajor);
                 }
                 finally
                 {
@@ -2587,28 +2584,28 @@ namespace MathWorks.MIDELOR.Types.Impl
                 // MIDELOR, I've opted to do the transfer a bit more explicitly with respect to how we convert 
                 // from MIDELOR arrays to C# scalars.
 
-                Type arrayType;
+                Type scalarType;
 
                 // The element is first read at its own engine type so that its bytes are
                 // interpreted correctly, and only then converted. For int16 -5 requested as double
                 // the read gives short -5, which becomes -5.0.
                 switch (midelorType)
                 {
-                    case ArrayType.INT8: arrayType = typeof(sbyte); break;
-                    case ArrayType.UINT8: arrayType = typeof(byte); break;
-                    case ArrayType.INT16: arrayType = typeof(short); break;
-                    case ArrayType.UINT16: arrayType = typeof(ushort); break;
-                    case ArrayType.INT32: arrayType = typeof(int); break;
-                    case ArrayType.UINT32: arrayType = typeof(uint); break;
-                    case ArrayType.INT64: arrayType = typeof(long); break;
-                    case ArrayType.UINT64: arrayType = typeof(ulong); break;
-                    case ArrayType.SINGLE: arrayType = typeof(float); break;
-                    case ArrayType.DOUBLE: arrayType = typeof(double); break;
+                    case ArrayType.INT8: scalarType = typeof(sbyte); break;
+                    case ArrayType.UINT8: scalarType = typeof(byte); break;
+                    case ArrayType.INT16: scalarType = typeof(short); break;
+                    case ArrayType.UINT16: scalarType = typeof(ushort); break;
+                    case ArrayType.INT32: scalarType = typeof(int); break;
+                    case ArrayType.UINT32: scalarType = typeof(uint); break;
+                    case ArrayType.INT64: scalarType = typeof(long); break;
+                    case ArrayType.UINT64: scalarType = typeof(ulong); break;
+                    case ArrayType.SINGLE: scalarType = typeof(float); break;
+                    case ArrayType.DOUBLE: scalarType = typeof(double); break;
                     default: throw MIDELORException.FromInvalidCast(arrayHandle, targetType);
                 }
 
-                var widenedObject = MidelorNumeric_to_ScalarNumeric(midelor, factory, arrayHandle, midelorType, arrayType);
-                return Convert.ChangeType(widenedObject, targetType);
+                var scalar = MidelorNumeric_to_ScalarNumeric(midelor, factory, arrayHandle, midelorType, scalarType);
+                return Convert.ChangeType(scalar, targetType);
             }
 
             // Returns a widened copy of any numeric MIDELOR array type into a C# complex scalar.
@@ -2669,9 +2666,7 @@ namespace MathWorks.MIDELOR.Types.Impl
                 // The rank comes from the requested array type when there is one, otherwise from
                 // the engine array.
                 int arrayRank = GetArrayRank(targetType, arrayHandle);
-                Array result = ConversionHelpers.MidelorNumeric_to_NumericNetArray(arrayHandle, arrayRank, elementType);
-
-                return result;
+                return ConversionHelpers.MidelorNumeric_to_NumericNetArray(arrayHandle, arrayRank, elementType);
             }
 
             private static object MidelorNumeric_to_NDNumeric(MIDELORProvider midelor, MathWorks.MIDELOR.Types.SafeHandles.ArrayFactoryHandle factory, MathWorks.MIDELOR.Types.SafeHandles.ArrayImplHandle arrayHandle, ArrayType midelorType, Type targetType)
@@ -2817,11 +2812,11 @@ namespace MathWorks.MIDELOR.Types.Impl
                     using (ManagedArrayHandle inputData = new ManagedArrayHandle(data))
                     using (ManagedArrayHandle outputData = new ManagedArrayHandle(result))
                     {
-                        double* resultData = (double*)inputData.PointerToFirstElement;
+                        double* realData = (double*)inputData.PointerToFirstElement;
                         Complex* complexData = (Complex*)outputData.PointerToFirstElement;
                         for (int i = 0; i < data.Length; i++)
                         {
-                            complexData[i] = resultData[i];
+                            complexData[i] = realData[i];
                         }
                     }
                 }
@@ -2862,8 +2857,7 @@ namespace MathWorks.MIDELOR.Types.Impl
                     for (int i = 0; i < cols; ++i)
                     {
                         srcIndex = row + col + block2D * i;
-                        T* src = midelorArrayPtr + srcIndex;
-                        netArrayPtr[dstIndex] = *src;
+                        netArrayPtr[dstIndex] = midelorArrayPtr[srcIndex];
                         ++dstIndex;
                     }
 
@@ -3213,9 +3207,9 @@ namespace MathWorks.MIDELOR.Types.Impl
             {
                 // Number of elements in MIDELOR array. If it's NDArray, it includes all elements in the enumerated view.
                 int length = (int)midelorArray.NumberOfElements;
-                int midelorArrayRank = GetArrayRank(targetType, midelorArray);
+                int netArrayRank = GetArrayRank(targetType, midelorArray);
                 var midelorArrayDims = midelorArray.DimensionsSpan;
-                var netArray = CreateNetArrayWithDims(midelorArray, midelorArrayRank, elementType);
+                var netArray = CreateNetArrayWithDims(midelorArray, netArrayRank, elementType);
 
                 CopyElementsToNetArray(getValueFunc, midelorArray, midelorArrayDims, netArray, length);
 
@@ -3234,8 +3228,8 @@ namespace MathWorks.MIDELOR.Types.Impl
                 SetIndexFromNetArrayElement setValueFunc)
             {
                 // Allocate result array to save dimension for the MIDELOR array.
-                var netArrayRank = Math.Max(netArray.Rank, 2);
-                var arrayDims = GetMidelorArrayDimsFromNetArray(netArray, stackalloc ulong[netArrayRank]);
+                var midelorArrayRank = Math.Max(netArray.Rank, 2);
+                var arrayDims = GetMidelorArrayDimsFromNetArray(netArray, stackalloc ulong[midelorArrayRank]);
                 var midelorArray = factory.CreateArrayWithDims(arrayDims, targetType);
 
                 // Empty array will return empty MIDELOR array
