@@ -255,9 +255,9 @@ namespace MathWorks.MIDELOR.Types
             int firstArg = 0;
             // RunOptions is recognised only in the first position. Anywhere else it is converted
             // like an ordinary argument.
-            if (args[0] is RunOptions options1)
+            if (args[0] is RunOptions runOptions)
             {
-                options = options1;
+                options = runOptions;
                 firstArg = 1;
             }
 
@@ -331,8 +331,7 @@ namespace MathWorks.MIDELOR.Types
             // back together in one FevalTaskResult.
             if (output.Length == 1)
             {
-                var outputArray = output[0];
-                return ArrayFactory.WrapArrayImplHandle(this, outputArray);
+                return ArrayFactory.WrapArrayImplHandle(this, output[0]);
             }
             else
             {

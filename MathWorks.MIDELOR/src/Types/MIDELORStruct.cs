@@ -105,11 +105,11 @@ namespace MathWorks.MIDELOR.Types
         /// </summary>
         /// <param name="midelor">A mexhost instance representing the underlying MIDELOR engine.</param>
         /// <param name="handle">A handle for the MIDELOR struct object.</param>
-        /// <param name="d">The fields of the struct.</param>
-        internal MIDELORStruct(MIDELORProvider midelor, ArrayImplHandle handle, Dictionary<string, object> d) : base(midelor, handle)
+        /// <param name="fields">The fields of the struct.</param>
+        internal MIDELORStruct(MIDELORProvider midelor, ArrayImplHandle handle, Dictionary<string, object> fields) : base(midelor, handle)
         {
             // The dictionary is stored as given, not copied, and every field lookup reads from it.
-            structRep = d;
+            structRep = fields;
         }
 
         /// <summary>

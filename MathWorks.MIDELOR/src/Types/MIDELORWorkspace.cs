@@ -136,9 +136,9 @@ namespace MathWorks.MIDELOR.Types
             {
                 ThrowIfMidelorDisposed();
                 // serialize some inputs
-                var whoArgs = new[] { _midelor.ArrayFactory.ManagedToMIDELOR(baseWorkspaceName),
+                var numelArgs = new[] { _midelor.ArrayFactory.ManagedToMIDELOR(baseWorkspaceName),
                                       _midelor.ArrayFactory.ManagedToMIDELOR("int32(numel(whos))")};
-                var numelTask = _midelor.InvokeFunctionAsync(evalin, 1, TextWriter.Null, TextWriter.Null, whoArgs, CancellationToken.None);
+                var numelTask = _midelor.InvokeFunctionAsync(evalin, 1, TextWriter.Null, TextWriter.Null, numelArgs, CancellationToken.None);
 
                 var numelResult = AsyncHelpers.WaitAndGetResultInternal(numelTask);
 
@@ -200,9 +200,9 @@ namespace MathWorks.MIDELOR.Types
 
             // The key is placed inside quotes in MIDELOR code, so it must already have passed the
             // identifier check above.
-            var nme = $"exist('{key}', 'var')";
+            var existExpression = $"exist('{key}', 'var')";
             var args = new[] { _midelor.ArrayFactory.ManagedToMIDELOR(baseWorkspaceName),
-                               _midelor.ArrayFactory.ManagedToMIDELOR(nme) };
+                               _midelor.ArrayFactory.ManagedToMIDELOR(existExpression) };
             var task = _midelor.InvokeFunctionAsync(evalin, 1, TextWriter.Null, TextWriter.Null, args, CancellationToken.None);
 
             var result = AsyncHelpers.WaitAndGetResultInternal(task);
@@ -265,11 +265,11 @@ namespace MathWorks.MIDELOR.Types
         /// otherwise, false.</returns>
         public bool TryGetValue<T>(string key, out T value)
         {
-            bool retval = TryGetValue(key, out var obj);
+            bool found = TryGetValue(key, out var obj);
             // The conversion to T happens at run time through dynamic. An incompatible value
             // throws a binder exception instead of returning false.
-            value = retval ? (dynamic)obj : default(T);
-            return retval;
+            value = found ? (dynamic)obj : default(T);
+            return found;
         }
 
         /// <summary>

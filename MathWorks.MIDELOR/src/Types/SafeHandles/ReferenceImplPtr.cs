@@ -57,20 +57,20 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
 
         public DataArrayExceptionType GetStringValue(out string value)
         {
-            DataArrayExceptionType e = string_get_value_v2(this, out IntPtr ptr, out ulong length);
+            DataArrayExceptionType exceptionType = string_get_value_v2(this, out IntPtr ptr, out ulong length);
 
             // A zero pointer with no error means a missing string, which is reported to the caller
             // as null.
-            if(e != DataArrayExceptionType.NO_EXCEPTION || ptr == IntPtr.Zero)
+            if(exceptionType != DataArrayExceptionType.NO_EXCEPTION || ptr == IntPtr.Zero)
             {
                 value = null;
-                return e;
+                return exceptionType;
             }
 
             // The length comes from native code as chars and is cast to int, so strings longer
             // than int.MaxValue chars are not supported.
             value = Marshal.PtrToStringUni(ptr, (int)length);
-            return e;
+            return exceptionType;
         }
 
         [DllImport(SafeDataArrayHandle.LibMidelorDataArray)]
@@ -78,16 +78,16 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
 
         public DataArrayExceptionType GetCharArrayValue(out string value)
         {
-            DataArrayExceptionType e = char_array_ref_get_string(this, out IntPtr ptr, out ulong length);
+            DataArrayExceptionType exceptionType = char_array_ref_get_string(this, out IntPtr ptr, out ulong length);
 
-            if (e != DataArrayExceptionType.NO_EXCEPTION || ptr == IntPtr.Zero)
+            if (exceptionType != DataArrayExceptionType.NO_EXCEPTION || ptr == IntPtr.Zero)
             {
                 value = null;
-                return e;
+                return exceptionType;
             }
 
             value = Marshal.PtrToStringUni(ptr, (int)length);
-            return e;
+            return exceptionType;
         }
 
         [DllImport(SafeDataArrayHandle.LibMidelorDataArray, CharSet = CharSet.Ansi)]

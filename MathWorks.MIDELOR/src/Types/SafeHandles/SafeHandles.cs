@@ -212,9 +212,9 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
         public unsafe ArrayImplHandle CreateArrayFromBuffer((IntPtr arrayBuffer, IntPtr bufferDeleter) buffer, ulong[] dims,
             ulong numDims, ArrayType type, MemoryLayout memoryLayout)
         {
-            using (ManagedArrayHandle intPtr = new ManagedArrayHandle(dims))
+            using (ManagedArrayHandle arrayHandle = new ManagedArrayHandle(dims))
             {
-                ThrowOnException(create_array_from_buffer_v2(this, type, (ulong*)intPtr.PointerToFirstElement, numDims, buffer.arrayBuffer, buffer.bufferDeleter, out ArrayImplHandle arrayImplHandle, memoryLayout));
+                ThrowOnException(create_array_from_buffer_v2(this, type, (ulong*)arrayHandle.PointerToFirstElement, numDims, buffer.arrayBuffer, buffer.bufferDeleter, out ArrayImplHandle arrayImplHandle, memoryLayout));
                 return arrayImplHandle;
             }
         }
@@ -254,13 +254,13 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
         /// </summary>
         public NameListImplHandle CreateFieldNames(string[] names)
         {
-            var ns = create_names((ulong)names.Length);
+            var nameList = create_names((ulong)names.Length);
             for (int i = 0; i < names.Length; i++)
             {
-                ns.AddName(names[i]);
+                nameList.AddName(names[i]);
             }
 
-            return ns;
+            return nameList;
         }
 
         /// <summary>
@@ -641,8 +641,8 @@ namespace MathWorks.MIDELOR.Types.SafeHandles
         /// </summary>
         internal FieldIDHandle GetFieldID()
         {
-            forward_iterator_get_ref(this, out FieldIDHandle refcountedimpl);
-            return refcountedimpl;
+            forward_iterator_get_ref(this, out FieldIDHandle fieldId);
+            return fieldId;
         }
 
         internal void ForwardIteratorPlusPlus()
