@@ -34,7 +34,7 @@ namespace MathWorks.MIDELOR.Runtime
 
                 IntPtr errPtr;
                 builder.TaskHandle = cppsharedlib_feval_with_completion_nothrow(mvmHandle, functionPtr, (ulong)nargout, false, argsPtr, (ulong)args.Length,
-                    builder.SuccessCallback, builder.ExceptionCallback, FevalTaskBuilder.P, FevalTaskBuilder.OutputPtr, FevalTaskBuilder.ErrorPtr,
+                    builder.SuccessCallback, builder.ExceptionCallback, FevalTaskBuilder.ContextPtr, FevalTaskBuilder.OutputPtr, FevalTaskBuilder.ErrorPtr,
                     builder.WriteCallback, builder.DeleteCallback, out errPtr);
                 GC.KeepAlive(args);
                 if (errPtr != IntPtr.Zero)

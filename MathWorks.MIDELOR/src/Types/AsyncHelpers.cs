@@ -18,14 +18,14 @@ namespace MathWorks.MIDELOR.Types
             where T : IDisposable
         {
             // return the result of this if the  cancel token is cancelled
-            var cancelTask = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var cancelSource = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
             CancellationTokenRegistration ctRegistration =
-                cancelToken.Register(state => ((TaskCompletionSource<T>)state).TrySetResult(default), cancelTask);
+                cancelToken.Register(state => ((TaskCompletionSource<T>)state).TrySetResult(default), cancelSource);
 
             try
             {
-                var winner = await Task.WhenAny(task, cancelTask.Task).ConfigureAwait(false);
-                if (ReferenceEquals(winner, cancelTask.Task))
+                var winner = await Task.WhenAny(task, cancelSource.Task).ConfigureAwait(false);
+                if (ReferenceEquals(winner, cancelSource.Task))
                 {
                     // The result would otherwise be orphaned once the caller has given up, so it
                     // is disposed whenever the abandoned task completes.

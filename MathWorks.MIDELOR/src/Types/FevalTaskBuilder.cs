@@ -15,7 +15,7 @@ namespace MathWorks.MIDELOR.Types
     /// </summary>
     internal class FevalTaskBuilder
     {
-        public static readonly IntPtr P = IntPtr.Zero;
+        public static readonly IntPtr ContextPtr = IntPtr.Zero;
         /// <summary>
         /// The engine passes these tokens back to the writer and deleter callbacks to name the
         /// stream; any value other than OutputPtr is treated as the error stream.
@@ -148,16 +148,16 @@ namespace MathWorks.MIDELOR.Types
                 return;
             }
 
-            ArrayImplHandle[] handle = new ArrayImplHandle[nlhs];
-            for (int i = 0; i < handle.Length; ++i)
+            ArrayImplHandle[] handles = new ArrayImplHandle[nlhs];
+            for (int i = 0; i < handles.Length; ++i)
             {
                 // plhs is a native array of nlhs pointers; element i sits at byte offset i *
                 // IntPtr.Size, e.g. 16 for i = 2 on 64-bit.
                 IntPtr p = Marshal.ReadIntPtr(plhs, i * IntPtr.Size);
-                handle[i] = ArrayImplHandle.FromPtr(p);
+                handles[i] = ArrayImplHandle.FromPtr(p);
             }
 
-            _taskSource.SetResult(handle);
+            _taskSource.SetResult(handles);
         }
 
         // ReSharper disable once UnusedParameter.Local
@@ -178,7 +178,7 @@ namespace MathWorks.MIDELOR.Types
                     {
                         // Holds "identifier: " prefix plus message; stays empty if both fields are
                         // missing or unreadable.
-                        string identifier = string.Empty;
+                        string errorMessage = string.Empty;
                         var stackTrace = new List<MIDELORStackTraceElement>();
                         var lineNumber = new List<int>();
                         var fileName = new List<string>();
@@ -199,7 +199,7 @@ namespace MathWorks.MIDELOR.Types
                                             int length = (int)identifierHandle.NumberOfElements;
                                             // Character arrays are read as UTF-16 with length
                                             // taken from the element count, not from a terminator.
-                                            identifier = Marshal.PtrToStringUni(handlePtr, length) + ": ";
+                                            errorMessage = Marshal.PtrToStringUni(handlePtr, length) + ": ";
                                         }
                                     }
                                 }
@@ -215,7 +215,7 @@ namespace MathWorks.MIDELOR.Types
                                 {
                                     var handlePtr = reference.GetPodValue();
                                     int length = (int)messageHandle.NumberOfElements;
-                                    identifier += Marshal.PtrToStringUni(handlePtr, length);
+                                    errorMessage += Marshal.PtrToStringUni(handlePtr, length);
                                 }
                             }
                             catch
@@ -237,21 +237,19 @@ namespace MathWorks.MIDELOR.Types
                                             {
                                                 // Retrieve the File's name and path
                                                 using (var file = referenceStack.StructGetFieldCopy(FileString))
-                                                using (var reference2 = file.CreateReference(0))
+                                                using (var reference = file.CreateReference(0))
                                                 {
-                                                    var ptr2 = reference2.GetPodValue();
+                                                    var handlePtr = reference.GetPodValue();
                                                     int length = (int)file.NumberOfElements;
-                                                    string fileString = Marshal.PtrToStringUni(ptr2, length);
-                                                    filePath.Add(fileString);
+                                                    filePath.Add(Marshal.PtrToStringUni(handlePtr, length));
                                                 }
 
-                                                using (var name2 = referenceStack.StructGetFieldCopy(NameString))
-                                                using (var reference2 = name2.CreateReference(0))
+                                                using (var name = referenceStack.StructGetFieldCopy(NameString))
+                                                using (var reference = name.CreateReference(0))
                                                 {
-                                                    var ptr2 = reference2.GetPodValue();
-                                                    int length = (int)name2.NumberOfElements;
-                                                    string fileName2 = Marshal.PtrToStringUni(ptr2, length);
-                                                    fileName.Add(fileName2);
+                                                    var handlePtr = reference.GetPodValue();
+                                                    int length = (int)name.NumberOfElements;
+                                                    fileName.Add(Marshal.PtrToStringUni(handlePtr, length));
                                                 }
 
                                                 using (var line = referenceStack.StructGetFieldCopy(LineString))
@@ -286,7 +284,7 @@ namespace MathWorks.MIDELOR.Types
                             };
                             stackTrace.Add(ele);
                         }
-                        _taskSource.TrySetException(MIDELORExecutionException.FromErrorMessage(identifier, stackTrace));
+                        _taskSource.TrySetException(MIDELORExecutionException.FromErrorMessage(errorMessage, stackTrace));
                     }
                     break;
                 case EngineExceptionType.INTERRUPTED:
@@ -325,14 +323,14 @@ namespace MathWorks.MIDELOR.Types
             TextWriter textWriter = PtrToTextWriter(textWriterPtr);
 
             // outputLength counts UTF-16 characters, not bytes.
-            string output2 = Marshal.PtrToStringUni(output, (int)outputLength);
+            string text = Marshal.PtrToStringUni(output, (int)outputLength);
             if (_appendNewline)
             {
-                textWriter.WriteLine(output2);
+                textWriter.WriteLine(text);
             }
             else
             {
-                textWriter.Write(output2);
+                textWriter.Write(text);
             }
         }
 
