@@ -7,9 +7,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using System.Security;
 using MathWorks.MIDELOR.Interface;
-using _GUID = System.Guid;
 using d = dotnetcli.interop;
-using mt = MathWorks.MIDELOR.Types;
 
 namespace dotnetcli
 {
@@ -28,16 +26,16 @@ namespace dotnetcli
         public static IntPtr GetMxArrayFromObject(object data)
         {
             d.ManagedObjectInfo objectInfo = d.ManagedObjectInfo.Alloc(data);
-            string ErrorMsg = null;
+            string errorMsg = null;
             // The native call reports failure only through the callback, so the message is
             // captured here and thrown after the call returns; a non-null message means the
             // returned pointer is not used.
-            var array = getMxArrayFromObject(ref objectInfo, (errorString) => ErrorMsg = Marshal.PtrToStringAnsi(errorString));
-            if (ErrorMsg != null)
+            var mxArray = getMxArrayFromObject(ref objectInfo, (errorString) => errorMsg = Marshal.PtrToStringAnsi(errorString));
+            if (errorMsg != null)
             {
-                throw new Exception(ErrorMsg);
+                throw new Exception(errorMsg);
             }
-            return array;
+            return mxArray;
         }
 
         /// <summary>
@@ -53,11 +51,11 @@ namespace dotnetcli
             // The native side fills this record; its Value then reads the payload according to the
             // type code it set.
             d.ManagedObjectInfo info = new d.ManagedObjectInfo();
-            string ErrorMsg = null;
-            getObjectFromMxArray(mxData, ref info, (errorString) => ErrorMsg = Marshal.PtrToStringAnsi(errorString));
-            if (ErrorMsg != null)
+            string errorMsg = null;
+            getObjectFromMxArray(mxData, ref info, (errorString) => errorMsg = Marshal.PtrToStringAnsi(errorString));
+            if (errorMsg != null)
             {
-                throw new Exception(ErrorMsg);
+                throw new Exception(errorMsg);
             }
             return info.Value;
         }

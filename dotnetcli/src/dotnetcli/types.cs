@@ -13,8 +13,6 @@ using System.Security;
 
 using System.Text.RegularExpressions;
 using MathWorks.MIDELOR.Interface;
-using _GUID = System.Guid;
-using mt = MathWorks.MIDELOR.Types;
 
 namespace dotnetcli
 {
@@ -276,8 +274,8 @@ namespace dotnetcli
                 // else.
                 MightBeUserAccessingGAC = (exception.Data.Count == 1) && exception.Data.Contains("MightBeUserAccessingGAC");
                 MightBeUserCallingRemovedAPI = exception is PlatformNotSupportedException;
-                // A UTF-8 copy of the message for native code; no Free method is shown for this
-                // record, so this buffer and the handle are released elsewhere, if at all.
+                // A UTF-8 copy of the message for native code; this record has no Free
+                // method, so this buffer and the handle are released elsewhere, if at all.
                 var messageUtf8 = System.Text.Encoding.UTF8.GetBytes(exception.Message + "\0");
                 MessageUtf8 = (byte*)Marshal.AllocHGlobal(messageUtf8.Length);
                 messageUtf8.CopyTo(new Span<byte>(MessageUtf8, messageUtf8.Length));
@@ -500,12 +498,11 @@ namespace dotnetcli
 
                         // Reference-like values are stored as a GCHandle in the payload; Free
                         // releases it.
-                        var pin = GCHandle.Alloc(obj);
-                        SetUnmanagedValue(pin);
+                        SetUnmanagedValue(GCHandle.Alloc(obj));
                         break;
 
                     case TypeCode.Boolean:
-                        SetUnmanagedValue<UnmanagedBool>(false !=(bool)obj);
+                        SetUnmanagedValue<UnmanagedBool>((bool)obj);
                         break;
 
                     case TypeCode.Char:
@@ -613,12 +610,12 @@ namespace dotnetcli
 
                     case TypeCode.Object:
                         {
-                            GCHandle pin = GetUnmanagedValue<GCHandle>();
+                            GCHandle handle = GetUnmanagedValue<GCHandle>();
                             // A Missing.Value object has TypeCode.Object but an empty payload, so
                             // the default handle is skipped.
-                            if (pin != default && pin.IsAllocated)
+                            if (handle != default && handle.IsAllocated)
                             {
-                                var obj = pin.Target;
+                                var obj = handle.Target;
                                 if (IsComObject && !DoNotReleaseComObjectOnDestruction)
                                 {
                                     try
@@ -631,7 +628,7 @@ namespace dotnetcli
                                     }
                                 }
 
-                                pin.Free();
+                                handle.Free();
                             }
                             if ((IntPtr)DimsPtr != default)
                             {
@@ -643,10 +640,10 @@ namespace dotnetcli
                     case TypeCode.Decimal:
                     case TypeCode.DateTime:
                         {
-                            GCHandle pin = GetUnmanagedValue<GCHandle>();
+                            GCHandle handle = GetUnmanagedValue<GCHandle>();
                             // These cases never leave the payload empty, so the handle is freed
                             // without checking.
-                            pin.Free();
+                            handle.Free();
                             break;
                         }
 

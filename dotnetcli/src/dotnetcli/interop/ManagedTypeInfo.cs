@@ -44,7 +44,7 @@ namespace dotnetcli.interop {
         /// </summary>
         private static ReadOnlySpan<char> GetSimpleName(System.Type type)
         {
-            var simpleName = (ReadOnlySpan<char>)type.ToString().AsSpan();
+            var simpleName = type.ToString().AsSpan();
 
             // Remove the namespace from the simpleName.
             if (!type.IsGenericParameter && type.Namespace != null && type.Namespace.Length > 0)
@@ -100,8 +100,7 @@ namespace dotnetcli.interop {
                                genericTypeDef == typeof(System.Collections.IDictionary);
             // Tested on the generic definition, so a closed generic reports what its open form
             // implements.
-            bool IsIDictionary_ = genericTypeDef.IsAssignableTo(typeof(System.Collections.IDictionary));
-            ImplementsIDictionary = IsIDictionary_;
+            ImplementsIDictionary = genericTypeDef.IsAssignableTo(typeof(System.Collections.IDictionary));
             IsArray = type.IsArray;
             // True when the element type is itself an array, as for int[][] but not int[,].
             IsJaggedArray = type.GetElementType()?.IsArray ?? false;
@@ -109,16 +108,16 @@ namespace dotnetcli.interop {
             // Allocate space for the ranks of the nested levels of the jagged array.
             if (IsJaggedArray)
             {
-                System.Type currentHierarchy_ = type;
+                System.Type arrayType = type;
                 IsMultiDimJaggedArray = false;
                 JaggedNumDims = 0;
 
                 List<UInt64> ranks = new List<UInt64>();
                 // Walks inward one array level at a time; for int[][,] the ranks are 1 then 2,
                 // JaggedNumDims is 3 and IsMultiDimJaggedArray is true.
-                while (currentHierarchy_.IsArray)
+                while (arrayType.IsArray)
                 {
-                    UInt64 currentRank = (uint)currentHierarchy_.GetArrayRank();
+                    UInt64 currentRank = (uint)arrayType.GetArrayRank();
                     if (currentRank != 1)
                     {
                         IsMultiDimJaggedArray = true;
@@ -126,7 +125,7 @@ namespace dotnetcli.interop {
                     JaggedNumDims += currentRank;
 
                     ranks.Add(currentRank);
-                    currentHierarchy_ = currentHierarchy_.GetElementType()!;
+                    arrayType = arrayType.GetElementType()!;
                 }
                 NumArrayRanks = (uint)ranks.Count;
                 // Eight bytes per UInt64 rank, so the host reads NumArrayRanks entries.
